@@ -4,9 +4,6 @@ using System.Linq;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
-using Rhino.Commands;
-using Rhino.DocObjects;
-using Rhino.Collections;
 using Plankton;
 using PlanktonGh;
 
