@@ -380,7 +380,7 @@ namespace RoundedCorner
                 {
                     int hidPair = ptMesh.Halfedges.GetPairHalfedge(hid);
 
-                    if (hidPair < 0)
+                    if (hidPair < 0 || ptMesh.Halfedges.IsBoundary(hidPair))
                         continue;
                     double rA = Math.Acos(Vector3d.Multiply(faceNormals[ptMesh.Halfedges[hid].AdjacentFace], faceNormals[ptMesh.Halfedges[hidPair].AdjacentFace]));
                     double distA = maxRoundingDistance[hid] / Math.Tan((rA) * 0.5);
@@ -678,7 +678,7 @@ namespace RoundedCorner
             jac[0, 0] = -1;
 
 
-            fi[1] = Vector3d.Multiply(currentDir, currentDir);
+            fi[1] = Vector3d.Multiply(currentDir, currentDir) - 1;
             jac[1, 1] = 2 * x[1];
             jac[1, 2] = 2 * x[2];
             jac[1, 3] = 2 * x[3];
@@ -1956,7 +1956,7 @@ namespace RoundedCorner
 
             for (int hid = 0; hid < ptMesh.Halfedges.Count; hid++)
             {
-                if (!ptMesh.Vertices.IsBoundary(ptMesh.Halfedges.EndVertex(hid)))
+                if (!ptMesh.Vertices.IsBoundary(ptMesh.Halfedges.EndVertex(hid)) || ptMesh.Halfedges.IsBoundary(hid) || ptMesh.Halfedges.IsBoundary(ptMesh.Halfedges.GetPairHalfedge(hid)))
                     continue;
                 int hidPair = ptMesh.Halfedges.GetPairHalfedge(hid);
                 int ve2 = ptMesh.Halfedges.EndVertex(hid);

@@ -32,6 +32,11 @@ namespace RoundedCorner.Tests
         public static Mesh Cube() { return MakeMesh(CubeVertices, CubeFaces); }
 
         /// <summary>
+        /// the unit cube without its top face
+        /// </summary>
+        public static Mesh OpenBox() { return MakeMesh(CubeVertices, CubeFaces.Where((f, i) => i != 1).ToArray()); }
+
+        /// <summary>
         /// the outputs of one solution: vertex normals, rounded cylinders, trimmed faces, points; log holds the command line
         /// </summary>
         public static List<object>[] Run(Mesh mesh, int option, double radius, double depth, int verbosity, out string log)
