@@ -32,6 +32,15 @@ namespace RoundedCorner.Tests
         public static Mesh Cube() { return MakeMesh(CubeVertices, CubeFaces); }
 
         /// <summary>
+        /// the regular octahedron with its vertices on the axes at distance 1 from the origin
+        /// </summary>
+        public static Mesh Octahedron()
+        {
+            double[,] vertices = { { 1, 0, 0 }, { 0, 1, 0 }, { -1, 0, 0 }, { 0, -1, 0 }, { 0, 0, 1 }, { 0, 0, -1 } };
+            return MakeMesh(vertices, new[] { 0, 1, 4 }, new[] { 1, 2, 4 }, new[] { 2, 3, 4 }, new[] { 3, 0, 4 }, new[] { 1, 0, 5 }, new[] { 2, 1, 5 }, new[] { 3, 2, 5 }, new[] { 0, 3, 5 });
+        }
+
+        /// <summary>
         /// the unit cube without its top face
         /// </summary>
         public static Mesh OpenBox() { return MakeMesh(CubeVertices, CubeFaces.Where((f, i) => i != 1).ToArray()); }

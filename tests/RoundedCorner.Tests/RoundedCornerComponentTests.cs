@@ -83,5 +83,101 @@ namespace RoundedCorner.Tests
             Assert.DoesNotContain(surfaces, s => s.Points[0, 0].Equals(default(Point3d)) && s.Points[0, 1].Equals(default(Point3d)));
             Assert.Equal(16, Cylinders(outputs[1]).Count);
         }
+
+        [Fact]
+        public void OnTheOctahedronOption1KeepsTheDistanceAndOption0TheRadius()
+        {
+            Mesh octahedron = Octahedron();
+            foreach (int option in new[] { 0, 1 })
+            {
+                List<Arc> cylinders = Cylinders(Run(octahedron, option, 0.1)[1]);
+
+                Assert.Equal(24, cylinders.Count);
+                foreach (Arc c in cylinders)
+                {
+                    int f1 = FaceTouched(octahedron, c, c.First), f2 = FaceTouched(octahedron, c, c.Last);
+                    Assert.True(f1 >= 0 && f2 >= 0 && f1 != f2);
+                    MeshFace a = octahedron.Faces[f1], b = octahedron.Faces[f2];
+                    int[] edge = new[] { a.A, a.B, a.C }.Intersect(new[] { b.A, b.B, b.C }).ToArray();
+                    double distance = DistanceFromLine(c.First, octahedron.Vertices[edge[0]], octahedron.Vertices[edge[1]]);
+                    Assert.Equal(distance, DistanceFromLine(c.Last, octahedron.Vertices[edge[0]], octahedron.Vertices[edge[1]]), 9);
+                    Assert.Equal(option == 1 ? 0.1 : 0.1 / Math.Sqrt(2), distance, 9);
+                    Assert.Equal(Math.Sqrt(2) * distance, c.Radius, 9);
+                }
+            }
+        }
+
+        [Fact]
+        public void VertexNormalsPointOutFromEachInteriorVertex()
+        {
+            foreach (Mesh mesh in new[] { Cube(), Octahedron() })
+            {
+                Point3d center = mesh.Vertices.Aggregate((p, q) => p + q) / mesh.Vertices.Count;
+                List<Line> normals = Run(mesh, 0, 0.1)[0].Cast<Line>().ToList();
+
+                Assert.Equal(mesh.Vertices.Count, normals.Count);
+                for (int v = 0; v < normals.Count; v++)
+                {
+                    Vector3d expected = mesh.Vertices[v] - center;
+                    Assert.Equal(0, Distance(normals[v].From, mesh.Vertices[v]), 12);
+                    Assert.Equal(0, ((normals[v].To - normals[v].From) - 10 * expected / expected.Length).Length, 6);
+                }
+            }
+            Assert.Equal(4, Run(OpenBox(), 0, 0.1)[0].Count);
+        }
+
+        [Fact]
+        public void ConcaveEdgeIsRoundedOutsideTheSolid()
+        {
+            // an L-shaped prism whose caps are two quads each, folded slightly about the line x = y
+            double[,] l = { { 0, 0 }, { 2, 0 }, { 2, 1 }, { 1, 1 }, { 1, 2 }, { 0, 2 } };
+            double[,] vertices = new double[12, 3];
+            for (int i = 0; i < 6; i++)
+            {
+                double fold = 0.01 * Math.Abs(l[i, 0] - l[i, 1]);
+                vertices[i, 0] = vertices[i + 6, 0] = l[i, 0];
+                vertices[i, 1] = vertices[i + 6, 1] = l[i, 1];
+                vertices[i, 2] = fold;
+                vertices[i + 6, 2] = 1 - fold;
+            }
+            List<int[]> faces = new List<int[]> { new[] { 3, 2, 1, 0 }, new[] { 5, 4, 3, 0 }, new[] { 6, 7, 8, 9 }, new[] { 6, 9, 10, 11 } };
+            for (int i = 0; i < 6; i++)
+                faces.Add(new[] { i, (i + 1) % 6, (i + 1) % 6 + 6, i + 6 });
+            Mesh prism = MakeMesh(vertices, faces.ToArray());
+            List<object>[] outputs = Run(prism, 0, 0.1);
+
+            Assert.All(outputs, o => Assert.NotEmpty(o));
+            // the concave edge runs from (1, 1, 0) to (1, 1, 1) between the faces x = 1 and y = 1, and the solid lies where x < 1 or y < 1
+            List<Arc> concave = Cylinders(outputs[1]).Where(c => new[] { FaceTouched(prism, c, c.First), FaceTouched(prism, c, c.Last) }.OrderBy(f => f).SequenceEqual(new[] { 6, 7 })).ToList();
+            Assert.NotEmpty(concave);
+            Assert.All(concave, c => Assert.True(c.Center.X > 1 && c.Center.Y > 1));
+        }
+
+        [Fact]
+        public void MeshChecksWriteToTheCommandLine()
+        {
+            // the cube whose top is two coplanar triangles
+            Mesh split = MakeMesh(CubeVertices, CubeFaces[0], new[] { 4, 5, 6 }, new[] { 4, 6, 7 }, CubeFaces[2], CubeFaces[3], CubeFaces[4], CubeFaces[5]);
+            List<object>[] outputs = Run(split, 0, 0.1, 0.3, 0, out string log);
+            Assert.Contains("rounding angle too small, clean up mesh!", log);
+            Assert.Empty(outputs[1]);
+
+            double[,] bent = (double[,])CubeVertices.Clone();
+            bent[6, 2] = 1.01;
+            Run(MakeMesh(bent, CubeFaces), 0, 0.1, 0.3, 0, out log);
+            Assert.Contains("face not planar", log);
+        }
+
+        [Fact]
+        public void Verbosity1TellsWhatIsChecked()
+        {
+            Run(Cube(), 0, 0.1, 0.3, 1, out string log);
+            Assert.Contains("number of faces to be checked: 6", log);
+            Assert.Contains("vertices to be rounded: 8", log);
+
+            Run(Cube(), 0, 0.1, 0.3, 0, out log);
+            Assert.DoesNotContain("number of faces to be checked", log);
+            Assert.DoesNotContain("vertices to be rounded", log);
+        }
     }
 }
