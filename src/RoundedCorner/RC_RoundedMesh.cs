@@ -196,7 +196,7 @@ namespace RoundedCorner
 
             for (int hid = 0; hid < ptMesh.Halfedges.Count; hid++)
             {
-                roundingRadius[hid] = radiusPercentage;
+                roundingRadius[hid] = radiusPercentage * upperRoundingRadius;
             }
 
 
@@ -235,7 +235,7 @@ namespace RoundedCorner
                 if (ptMesh.Halfedges.IsBoundary(hid) || ptMesh.Halfedges.IsBoundary(ptMesh.Halfedges.GetPairHalfedge(hid)))
                 {
                 }
-                else roundingDistance[hid] = radiusPercentage;
+                else roundingDistance[hid] = radiusPercentage * maxRoundingRadius;
             }
 
             //compute the other parameters
@@ -592,7 +592,8 @@ namespace RoundedCorner
                     computeEqualRoundingDistance();
                     break;
                 case 2:
-                    computeRoundingLoss3();
+                    if (!computeRoundingLoss3())
+                        return false;
                     break;
             }
 
@@ -648,8 +649,7 @@ namespace RoundedCorner
                 } //end else
             } // end for i halfedges.size
 
-            computeCreaseCurves();
-            return (true);
+            return computeCreaseCurves();
         }
         /// <summary>
         /// Sets the rounding option: 0 equal rounding radius, 1 equal rounding distance, 2 optimized rounding loss
@@ -1603,7 +1603,7 @@ namespace RoundedCorner
         /// <summary>
         /// curves for connecting the vertex rounding and the edge rounding patches
         /// </summary>
-        private void computeCreaseCurves()
+        private bool computeCreaseCurves()
         {
             if (verbosity > 0) RhinoApp.WriteLine("vertices to be rounded: {0}", ptMesh.Vertices.Count());
             for (int vid = 0; vid < ptMesh.Vertices.Count(); vid++)
@@ -1640,7 +1640,7 @@ namespace RoundedCorner
                      if (rc==false)
                      {
                          RhinoApp.WriteLine("intersection not found");
-                          return ;
+                          return false;
                      }
                      Point3d p6 = l1.PointAt(par1);
 
@@ -1853,6 +1853,7 @@ namespace RoundedCorner
             }
 
             computeBoundarySurfaces();
+            return true;
         }
 
         /// <summary>

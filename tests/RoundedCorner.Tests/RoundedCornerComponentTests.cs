@@ -28,10 +28,11 @@ namespace RoundedCorner.Tests
         }
 
         [Fact]
-        public void Option0RoundsEachCubeEdgeWithTheGivenRadius()
+        public void Option0RoundsEachCubeEdgeWithTheGivenShareOfTheLargestRadius()
         {
+            // the largest radius on the unit cube is 0.5, half a face
             Mesh cube = Cube();
-            List<Arc> cylinders = Cylinders(Run(cube, 0, 0.1)[1]);
+            List<Arc> cylinders = Cylinders(Run(cube, 0, 0.2)[1]);
             Vector3d[] normals = FaceNormals(cube);
 
             Assert.Equal(24, cylinders.Count);
@@ -85,24 +86,28 @@ namespace RoundedCorner.Tests
         }
 
         [Fact]
-        public void OnTheOctahedronOption1KeepsTheDistanceAndOption0TheRadius()
+        public void OnTheTriangularPrismOption1KeepsTheDistanceAndOption0TheRadius()
         {
-            Mesh octahedron = Octahedron();
+            // edges of 1; the largest distance is the caps' inradius 1 / (2 sqrt 3), the largest radius that over tan 60 degrees
+            double h = Math.Sqrt(3) / 2;
+            Mesh prism = MakeMesh(new double[,] { { 0, 0, 0 }, { 1, 0, 0 }, { 0.5, h, 0 }, { 0, 0, 1 }, { 1, 0, 1 }, { 0.5, h, 1 } }, new[] { 0, 2, 1 }, new[] { 3, 4, 5 }, new[] { 0, 1, 4, 3 }, new[] { 1, 2, 5, 4 }, new[] { 2, 0, 3, 5 });
             foreach (int option in new[] { 0, 1 })
             {
-                List<Arc> cylinders = Cylinders(Run(octahedron, option, 0.1)[1]);
+                List<Arc> cylinders = Cylinders(Run(prism, option, 0.3)[1]);
 
-                Assert.Equal(24, cylinders.Count);
+                Assert.Equal(18, cylinders.Count);
                 foreach (Arc c in cylinders)
                 {
-                    int f1 = FaceTouched(octahedron, c, c.First), f2 = FaceTouched(octahedron, c, c.Last);
+                    int f1 = FaceTouched(prism, c, c.First), f2 = FaceTouched(prism, c, c.Last);
                     Assert.True(f1 >= 0 && f2 >= 0 && f1 != f2);
-                    MeshFace a = octahedron.Faces[f1], b = octahedron.Faces[f2];
-                    int[] edge = new[] { a.A, a.B, a.C }.Intersect(new[] { b.A, b.B, b.C }).ToArray();
-                    double distance = DistanceFromLine(c.First, octahedron.Vertices[edge[0]], octahedron.Vertices[edge[1]]);
-                    Assert.Equal(distance, DistanceFromLine(c.Last, octahedron.Vertices[edge[0]], octahedron.Vertices[edge[1]]), 9);
-                    Assert.Equal(option == 1 ? 0.1 : 0.1 / Math.Sqrt(2), distance, 9);
-                    Assert.Equal(Math.Sqrt(2) * distance, c.Radius, 9);
+                    MeshFace a = prism.Faces[f1], b = prism.Faces[f2];
+                    int[] edge = new[] { a.A, a.B, a.C, a.D }.Intersect(new[] { b.A, b.B, b.C, b.D }).ToArray();
+                    double distance = DistanceFromLine(c.First, prism.Vertices[edge[0]], prism.Vertices[edge[1]]);
+                    Assert.Equal(distance, DistanceFromLine(c.Last, prism.Vertices[edge[0]], prism.Vertices[edge[1]]), 9);
+                    if (option == 1)
+                        Assert.Equal(0.3 / (2 * Math.Sqrt(3)), distance, 9);
+                    else
+                        Assert.Equal(0.3 / 6, c.Radius, 9);
                 }
             }
         }
@@ -166,6 +171,21 @@ namespace RoundedCorner.Tests
             bent[6, 2] = 1.01;
             Run(MakeMesh(bent, CubeFaces), 0, 0.1, 0.3, 0, out log);
             Assert.Contains("face not planar", log);
+
+            // further bent, the crease lines at the bent corner miss each other: the rounding gives up and says so
+            bent[6, 2] = 1.05;
+            Run(MakeMesh(bent, CubeFaces), 0, 0.1, 0.3, 0, out log);
+            Assert.Contains("intersection not found", log);
+            RC_RoundedMesh rounded = new RC_RoundedMesh();
+            rounded.SetRadiusPercentage(0.1);
+            rounded.SetMesh(MakeMesh(bent, CubeFaces));
+            Assert.False(rounded.ComputeRoundingMain());
+
+            // a prism over a dart, whose centre lies outside it: option 2 finds no admissible loss and builds nothing
+            double[,] dart = { { 0, 0, 0 }, { 2, 1.5, 0 }, { 4, 0, 0 }, { 2, 3, 0 }, { 0, 0, 1 }, { 2, 1.5, 1 }, { 4, 0, 1 }, { 2, 3, 1 } };
+            outputs = Run(MakeMesh(dart, CubeFaces), 2, 0.1, 0.3, 0, out log);
+            Assert.Contains("failed", log);
+            Assert.Empty(outputs[1]);
         }
 
         [Fact]
