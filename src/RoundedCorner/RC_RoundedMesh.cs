@@ -1603,6 +1603,7 @@ namespace RoundedCorner
         /// <summary>
         /// curves for connecting the vertex rounding and the edge rounding patches
         /// </summary>
+        /// <returns>False if the crease lines at a vertex do not intersect.</returns>
         private bool computeCreaseCurves()
         {
             if (verbosity > 0) RhinoApp.WriteLine("vertices to be rounded: {0}", ptMesh.Vertices.Count());

@@ -174,11 +174,12 @@ namespace RoundedCorner.Tests
 
             // further bent, the crease lines at the bent corner miss each other: the rounding gives up and says so
             bent[6, 2] = 1.05;
-            Run(MakeMesh(bent, CubeFaces), 0, 0.1, 0.3, 0, out log);
+            Mesh bentFurther = MakeMesh(bent, CubeFaces);
+            Run(bentFurther, 0, 0.1, 0.3, 0, out log);
             Assert.Contains("intersection not found", log);
             RC_RoundedMesh rounded = new RC_RoundedMesh();
             rounded.SetRadiusPercentage(0.1);
-            rounded.SetMesh(MakeMesh(bent, CubeFaces));
+            rounded.SetMesh(bentFurther);
             Assert.False(rounded.ComputeRoundingMain());
 
             // a prism over a dart, whose centre lies outside it: option 2 finds no admissible loss and builds nothing
