@@ -173,19 +173,19 @@ namespace RoundedCorner
 
         private void computeEqualRoundingRadius()
         {
-            //compute common radius
-            double maxRoundingRadius = maxRoundingDistance.Max();
+            //compute common distance
+            double maxCommonDistance = maxRoundingDistance.Max();
             for (int hid = 0; hid < ptMesh.Halfedges.Count; hid++)
             {
-                if (maxRoundingDistance[hid] > 1e-7 && maxRoundingDistance[hid] < maxRoundingRadius)
-                    maxRoundingRadius = maxRoundingDistance[hid];
+                if (maxRoundingDistance[hid] > 1e-7 && maxRoundingDistance[hid] < maxCommonDistance)
+                    maxCommonDistance = maxRoundingDistance[hid];
 
             }
 
             //compute limit of commonradius
             double[] maxRoundingRadii = new double[ptMesh.Halfedges.Count];
             for (int hid = 0; hid < ptMesh.Halfedges.Count; hid++)
-                maxRoundingRadii[hid] = maxRoundingRadius / Math.Tan(Math.PI * 0.5 - roundingAngle[hid] * 0.5);
+                maxRoundingRadii[hid] = maxCommonDistance / Math.Tan(Math.PI * 0.5 - roundingAngle[hid] * 0.5);
 
             double upperRoundingRadius = maxRoundingRadii.Max();
             for (int hid = 0; hid < ptMesh.Halfedges.Count; hid++)
@@ -220,12 +220,12 @@ namespace RoundedCorner
         }
         private void computeEqualRoundingDistance()
         {
-            //compute common radius
-            double maxRoundingRadius = maxRoundingDistance.Max();
+            //compute common distance
+            double maxCommonDistance = maxRoundingDistance.Max();
             for (int hid = 0; hid < ptMesh.Halfedges.Count; hid++)
             {
-                if (maxRoundingDistance[hid] > 1e-7 && maxRoundingDistance[hid] < maxRoundingRadius)
-                    maxRoundingRadius = maxRoundingDistance[hid];
+                if (maxRoundingDistance[hid] > 1e-7 && maxRoundingDistance[hid] < maxCommonDistance)
+                    maxCommonDistance = maxRoundingDistance[hid];
             }
 
 
@@ -235,7 +235,7 @@ namespace RoundedCorner
                 if (ptMesh.Halfedges.IsBoundary(hid) || ptMesh.Halfedges.IsBoundary(ptMesh.Halfedges.GetPairHalfedge(hid)))
                 {
                 }
-                else roundingDistance[hid] = radiusPercentage * maxRoundingRadius;
+                else roundingDistance[hid] = radiusPercentage * maxCommonDistance;
             }
 
             //compute the other parameters
@@ -982,14 +982,14 @@ namespace RoundedCorner
             }
 
             Point3d aPos = new Point3d(x[0], x[1],x[2]);
-            Point3d aPos2D = apices3D[vid];
+            Point3d aPosStart = apices3D[vid];
 
             double lambda = 1;
 
-            fi[0] = lambda * (Vector3d.Multiply(aPos - aPos2D, aPos - aPos2D));
-            jac[0, 0] = 2 * lambda * (aPos.X - aPos2D.X);
-            jac[0, 1] = 2 * lambda * (aPos.Y - aPos2D.Y);
-            jac[0, 2] = 2 * lambda * (aPos.Z - aPos2D.Z);
+            fi[0] = lambda * (Vector3d.Multiply(aPos - aPosStart, aPos - aPosStart));
+            jac[0, 0] = 2 * lambda * (aPos.X - aPosStart.X);
+            jac[0, 1] = 2 * lambda * (aPos.Y - aPosStart.Y);
+            jac[0, 2] = 2 * lambda * (aPos.Z - aPosStart.Z);
 
             for (int i = 0; i < offset; i++)
             {
