@@ -299,7 +299,7 @@ namespace RoundedCorner
             {
                 int varId = halfedgeVariableIndex[hid];
                 if (varId < 0)
-                    continue; ;
+                    continue;
                 fi[counter] = x[varId] - maxRoundingLoss[hid];
                 jac[counter, varId] = 1;
                 counter++;
@@ -431,7 +431,6 @@ namespace RoundedCorner
                 X[varId] = p * maxRoundingLoss[hid];
                 S[varId] = 1;
             }
-            X[nVarsDevelopable] = 0;
 
 
 
@@ -642,7 +641,7 @@ namespace RoundedCorner
                     for (int i = 0; i < nsamplepoints; i++)
                     {
                         Point3d p = new Point3d(midPoint + halfedgeParities[hid] * roundingDistanceAxis[hid] * dir1);
-                        double alpha = (Math.PI) + (halfedgeParities[hid] * (Math.PI - roundingAngle[hid]) / ((double)(nsamplepoints - 1)) * (i));
+                        double alpha = (Math.PI) + (halfedgeParities[hid] * (Math.PI - roundingAngle[hid]) / (nsamplepoints - 1) * (i));
                         controlPointsCylinders[hid, i] = new Point3d(p + halfedgeParities[hid] * roundingRadius[hid] * (Math.Cos(alpha) * (faceNormals[adjacentFace1]) - Math.Sin(alpha) * (dir3)));
                         controlPointsCreaseCurves[hid, i] = controlPointsCylinders[hid, i] + ((p_2 - p_1) / 2.0);
                     }
@@ -803,7 +802,6 @@ namespace RoundedCorner
         /// </summary>
         private void computeVertexNormalHE(int vid)
         {
-            int[] vfids = ptMesh.Vertices.GetVertexFaces(vid);
             int[] incomingHalfEdges = ptMesh.Vertices.GetIncomingHalfedges(vid);
 
             currentVid = vid;
@@ -1498,13 +1496,10 @@ namespace RoundedCorner
             }
         }
 
-        private Point3d tempApex3D;
-
         private int nsamplepoints;
         private void computeApexClosed(int vid)
         {
             currentVid = vid;
-            tempApex3D = apices3D[vid];
             Point3d apex2d = apices2D[vid];
 
             if (ptMesh.Vertices.IsBoundary(vid))
@@ -1731,7 +1726,7 @@ namespace RoundedCorner
 
                         for (int i = 0; i < nsamplepoints; i++)
                         {
-                            controlPointsCylinders2D[hid, i] = p1 + (vecPoint1) * 2 * i * (roundingArcLength[hid]) / ((double)(nsamplepoints - 1));
+                            controlPointsCylinders2D[hid, i] = p1 + (vecPoint1) * 2 * i * (roundingArcLength[hid]) / (nsamplepoints - 1);
                         }
 
                         pl = new Plane(inP1, inP2, inP1 + (vecPoint1));

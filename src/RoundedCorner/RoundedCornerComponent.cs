@@ -46,12 +46,6 @@ namespace RoundedCorner
 
         protected override void SolveInstance (IGH_DataAccess DA)
         {
-            // Setup containers
-            List<Point3d> pointcontainer = new List<Point3d>();
-
-            List<double> containerdouble = new List<double>();
-
-
             // Setup input container
             RC_RoundedMesh roundedmesh = new RC_RoundedMesh();
             Mesh inputMesh = new Mesh();
